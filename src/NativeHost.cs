@@ -1,0 +1,63 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.IO.Pipes;
+using System.Text;
+using System.Threading;
+using System.Web.Script.Serialization;
+using System.Security.Principal;
+
+public static class NativeHost {
+  private const string Origin = "chrome-extension://YOUR_EXTENSION_ID/";
+  private const int Max = 1024 * 1024;
+  /// <summary>
+  /// The user's SID is part of the name, so each Windows account reaches only its own helper.
+  /// </summary>
+  public static string PipeName { get { return "EldadexIntegrationHelper_" + WindowsIdentity.GetCurrent().User.Value.Replace('-', '_'); } }
+  private static byte[] ReadExact(Stream s, int n) {
+    var b = new byte[n]; int o = 0;
+    // Returns null only when the stream ends before the first byte.
+    while (o < n) { int r = s.Read(b, o, n - o); if (r == 0) { if (o == 0) return null; throw new EndOfStreamException(); } o += r; }
+    return b;
+  }
+  private static string Compact(string json) {
+    var ser = new JavaScriptSerializer { MaxJsonLength = Max, RecursionLimit = 32 };
+    object value = ser.DeserializeObject(json);
+    // Only a top-level JSON object is relayed; arrays and scalars are rejected.
+    if (!(value is System.Collections.Generic.Dictionary<string, object>)) throw new InvalidDataException("JSON object expected");
+    return ser.Serialize(value);
+  }
+  public static int Main(string[] args) {
+    // The origin argument must match exactly, otherwise exit code 2 and no pipe is opened.
+    if (args.Length == 0 || args[0] != Origin) return 2;
+    try {
+      using (var pipe = new NamedPipeClientStream(".", PipeName, PipeDirection.InOut, PipeOptions.Asynchronous)) {
+        // A missing helper shows up as a connect timeout; it is started once and given a longer
+        // wait before giving up.
+        try { pipe.Connect(300); } catch (TimeoutException) {
+          var path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "IntegrationHelper.exe");
+          Process.Start(new ProcessStartInfo(path) { UseShellExecute = false, CreateNoWindow = true, WindowStyle = ProcessWindowStyle.Hidden });
+          pipe.Connect(10000);
+        }
+        var input = Console.OpenStandardInput(); var output = Console.OpenStandardOutput();
+        var reader = new StreamReader(pipe, new UTF8Encoding(false, true));
+        var writer = new StreamWriter(pipe, new UTF8Encoding(false)) { AutoFlush = true };
+        ManualResetEvent done = new ManualResetEvent(false); int failed = 0;
+        // Whichever thread ends first disposes the pipe, which unblocks the other thread's read,
+        // then releases Main. Calling it twice is harmless.
+        Action shutdown = delegate { try { pipe.Dispose(); } catch {} done.Set(); };
+        // Each stdin frame is a 4-byte length in machine byte order, then that many bytes of UTF-8
+        // JSON. A clean end before any header byte stops the loop; a short header or payload is a
+        // failure. Lengths outside 1..Max are rejected before any allocation.
+        var stdin = new Thread(delegate() { try { while (true) { var head = ReadExact(input, 4); if (head == null) { break; } int len = BitConverter.ToInt32(head, 0); if (len <= 0 || len > Max) throw new InvalidDataException("Invalid frame length"); var payload = ReadExact(input, len); if (payload == null) throw new EndOfStreamException(); writer.WriteLine(Compact(new UTF8Encoding(false, true).GetString(payload))); } } catch { Interlocked.Exchange(ref failed, 1); } finally { shutdown(); } }) { IsBackground = true };
+        // Helper lines end at LF, CR is dropped, and each line is re-serialized and sent as one
+        // length-prefixed frame. A line over Max chars or an encoded frame over Max bytes fails
+        // the session.
+        var agent = new Thread(delegate() { try { while (true) { var sb = new StringBuilder(); int c; while ((c = reader.Read()) != -1 && c != 10) { if (sb.Length >= Max) throw new InvalidDataException(); if (c != 13) sb.Append((char)c); } if (c == -1) break; var p = Encoding.UTF8.GetBytes(Compact(sb.ToString())); if (p.Length > Max) throw new InvalidDataException(); output.Write(BitConverter.GetBytes(p.Length), 0, 4); output.Write(p, 0, p.Length); output.Flush(); } } catch { Interlocked.Exchange(ref failed, 1); } finally { shutdown(); } }) { IsBackground = true };
+        stdin.Start(); agent.Start(); done.WaitOne();
+        // 0 after a clean end of either side, 1 if either pump hit an error.
+        return failed;
+      }
+    } catch { return 1; }
+  }
+}
