@@ -11,9 +11,10 @@ public static class NativeHost {
   private const string Origin = "chrome-extension://YOUR_EXTENSION_ID/";
   private const int Max = 1024 * 1024;
   /// <summary>
-  /// The user's SID is part of the name, so each Windows account reaches only its own helper.
+  /// The user's SID is part of the name, so each Windows account reaches only its own helper. Where
+  /// the platform is not Windows, the user name stands in for the SID.
   /// </summary>
-  public static string PipeName { get { return "EldadexIntegrationHelper_" + WindowsIdentity.GetCurrent().User.Value.Replace('-', '_'); } }
+  public static string PipeName { get { return "EldadexIntegrationHelper_" + (Environment.OSVersion.Platform == PlatformID.Win32NT ? WindowsIdentity.GetCurrent().User.Value.Replace('-', '_') : Environment.UserName); } }
   private static byte[] ReadExact(Stream s, int n) {
     var b = new byte[n]; int o = 0;
     // Returns null only when the stream ends before the first byte.

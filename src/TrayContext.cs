@@ -150,10 +150,11 @@ sealed class TrayContext : ApplicationContext {
   void Server() {
     while (!exiting) {
       try {
-        PipeSecurity security = new PipeSecurity();
-        // Inherited rules are removed, and only the current user's SID gets access.
-        security.SetAccessRuleProtection(true, false);
-        security.AddAccessRule(new PipeAccessRule(System.Security.Principal.WindowsIdentity.GetCurrent().User, PipeAccessRights.FullControl, System.Security.AccessControl.AccessControlType.Allow));
+        PipeSecurity security = Environment.OSVersion.Platform == PlatformID.Win32NT ? new PipeSecurity() : null;
+        // Inherited rules are removed, and only the current user's SID gets access. Where the
+        // platform is not Windows, the pipe is made without a PipeSecurity.
+        if (security != null) security.SetAccessRuleProtection(true, false);
+        if (security != null) security.AddAccessRule(new PipeAccessRule(System.Security.Principal.WindowsIdentity.GetCurrent().User, PipeAccessRights.FullControl, System.Security.AccessControl.AccessControlType.Allow));
         NamedPipeServerStream server = new NamedPipeServerStream(NativeHost.PipeName, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 4096, 4096, security);
         // Published under gate so Exit can dispose it and unblock WaitForConnection.
         lock (gate) { pipe = server; }

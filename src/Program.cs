@@ -1,0 +1,7 @@
+using System;
+using System.Windows.Forms;
+
+static class Program {
+  [STAThread]
+  static void Main() { Application.Run(new TrayContext()); }
+}
