@@ -575,7 +575,10 @@ sealed class TrayContext : ApplicationContext {
   }
 
   void OpenInstruction() {
-    try { Process.Start(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "README.html")); }
+    // Mono's shell execute never reaches xdg-open, so where the platform is not Windows the page is
+    // handed to xdg-open directly.
+    string page = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "README.html");
+    try { if (Environment.OSVersion.Platform == PlatformID.Win32NT) Process.Start(page); else Process.Start("xdg-open", "\"" + page + "\""); }
     catch (Exception error) { Notify("Не удалось открыть инструкцию", error.Message, true); }
   }
 
