@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Pipes;
@@ -21,7 +22,11 @@ sealed class Tray : IDisposable {
   public readonly string Data;
   public TrayContext Context;
   public string Greeting;
-  readonly Thread thread;
+  /// <summary>
+  /// Mono's WinForms ends only the first thread's message loop, so every tray runs on this one thread.
+  /// </summary>
+  static readonly BlockingCollection<Action> uiThread = StartUiThread();
+  readonly ManualResetEvent ended = new ManualResetEvent(false);
   NamedPipeClientStream client;
   StreamReader reader;
   StreamWriter writer;
@@ -33,11 +38,17 @@ sealed class Tray : IDisposable {
     Directory.CreateDirectory(Data);
     if (settings != null) File.WriteAllText(Path.Combine(Data, "settings.json"), settings.Replace('\'', '"'));
     ManualResetEvent made = new ManualResetEvent(false);
-    thread = new Thread(delegate() { Context = new TrayContext(); made.Set(); Application.Run(Context); });
-    thread.SetApartmentState(ApartmentState.STA);
-    thread.Start();
+    uiThread.Add(delegate() { Context = new TrayContext(); made.Set(); Application.Run(Context); ended.Set(); });
     made.WaitOne();
     Connect();
+  }
+
+  static BlockingCollection<Action> StartUiThread() {
+    BlockingCollection<Action> queue = new BlockingCollection<Action>();
+    Thread thread = new Thread(delegate() { foreach (Action action in queue.GetConsumingEnumerable()) action(); }) { IsBackground = true };
+    thread.SetApartmentState(ApartmentState.STA);
+    thread.Start();
+    return queue;
   }
 
   public void Connect() {
@@ -91,8 +102,8 @@ sealed class Tray : IDisposable {
   }
 
   public void Dispose() {
-    if (thread.IsAlive) Ui(() => Call("Exit"));
-    thread.Join(10000);
+    if (!ended.WaitOne(0)) Ui(() => Call("Exit"));
+    Assert.True(ended.WaitOne(10000), "the tray did not end");
     client.Dispose();
   }
 }
