@@ -14,7 +14,7 @@ using Xunit;
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 /// <summary>
-/// The tray as Program.Main runs it, on its own STA thread with a message loop, its data folder in a
+/// The tray as Program.Main runs it, on the shared STA thread with a message loop, its data folder in a
 /// temporary XDG_DATA_HOME, and a pipe client in the extension's place.
 /// </summary>
 sealed class Tray : IDisposable {
