@@ -40,21 +40,25 @@ public static class NativeHost {
           Process.Start(new ProcessStartInfo(path) { UseShellExecute = false, CreateNoWindow = true, WindowStyle = ProcessWindowStyle.Hidden });
           pipe.Connect(10000);
         }
+        // On Windows the pipe must be owned by this user, as the helper's own pipe is; one that
+        // another account made under the same name is refused.
+        if (Environment.OSVersion.Platform == PlatformID.Win32NT && !WindowsIdentity.GetCurrent().Owner.Equals(pipe.GetAccessControl().GetOwner(typeof(SecurityIdentifier)))) throw new UnauthorizedAccessException("Pipe not owned by the current user");
         var input = Console.OpenStandardInput(); var output = Console.OpenStandardOutput();
         var reader = new StreamReader(pipe, new UTF8Encoding(false, true));
         var writer = new StreamWriter(pipe, new UTF8Encoding(false)) { AutoFlush = true };
-        ManualResetEvent done = new ManualResetEvent(false); int failed = 0;
-        // Whichever thread ends first disposes the pipe, which unblocks the other thread's read,
-        // then releases Main. Calling it twice is harmless.
-        Action shutdown = delegate { try { pipe.Dispose(); } catch {} done.Set(); };
+        ManualResetEvent done = new ManualResetEvent(false); int failed = 0, ending = 0;
+        // Whichever thread ends first marks the end and disposes the pipe, which unblocks the other
+        // thread's read, then releases Main. Calling it twice is harmless. An error the other thread
+        // meets after the end is marked comes from that dispose and is no failure.
+        Action shutdown = delegate { Interlocked.Exchange(ref ending, 1); try { pipe.Dispose(); } catch {} done.Set(); };
         // Each stdin frame is a 4-byte length in machine byte order, then that many bytes of UTF-8
         // JSON. A clean end before any header byte stops the loop; a short header or payload is a
         // failure. Lengths outside 1..Max are rejected before any allocation.
-        var stdin = new Thread(delegate() { try { while (true) { var head = ReadExact(input, 4); if (head == null) { break; } int len = BitConverter.ToInt32(head, 0); if (len <= 0 || len > Max) throw new InvalidDataException("Invalid frame length"); var payload = ReadExact(input, len); if (payload == null) throw new EndOfStreamException(); writer.WriteLine(Compact(new UTF8Encoding(false, true).GetString(payload))); } } catch { Interlocked.Exchange(ref failed, 1); } finally { shutdown(); } }) { IsBackground = true };
+        var stdin = new Thread(delegate() { try { while (true) { var head = ReadExact(input, 4); if (head == null) { break; } int len = BitConverter.ToInt32(head, 0); if (len <= 0 || len > Max) throw new InvalidDataException("Invalid frame length"); var payload = ReadExact(input, len); if (payload == null) throw new EndOfStreamException(); writer.WriteLine(Compact(new UTF8Encoding(false, true).GetString(payload))); } } catch { if (Volatile.Read(ref ending) == 0) Interlocked.Exchange(ref failed, 1); } finally { shutdown(); } }) { IsBackground = true };
         // Helper lines end at LF, CR is dropped, and each line is re-serialized and sent as one
         // length-prefixed frame. A line over Max chars or an encoded frame over Max bytes fails
         // the session.
-        var agent = new Thread(delegate() { try { while (true) { var sb = new StringBuilder(); int c; while ((c = reader.Read()) != -1 && c != 10) { if (sb.Length >= Max) throw new InvalidDataException(); if (c != 13) sb.Append((char)c); } if (c == -1) break; var p = Encoding.UTF8.GetBytes(Compact(sb.ToString())); if (p.Length > Max) throw new InvalidDataException(); output.Write(BitConverter.GetBytes(p.Length), 0, 4); output.Write(p, 0, p.Length); output.Flush(); } } catch { Interlocked.Exchange(ref failed, 1); } finally { shutdown(); } }) { IsBackground = true };
+        var agent = new Thread(delegate() { try { while (true) { var sb = new StringBuilder(); int c; while ((c = reader.Read()) != -1 && c != 10) { if (sb.Length >= Max) throw new InvalidDataException(); if (c != 13) sb.Append((char)c); } if (c == -1) break; var p = Encoding.UTF8.GetBytes(Compact(sb.ToString())); if (p.Length > Max) throw new InvalidDataException(); output.Write(BitConverter.GetBytes(p.Length), 0, 4); output.Write(p, 0, p.Length); output.Flush(); } } catch { if (Volatile.Read(ref ending) == 0) Interlocked.Exchange(ref failed, 1); } finally { shutdown(); } }) { IsBackground = true };
         stdin.Start(); agent.Start(); done.WaitOne();
         // 0 after a clean end of either side, 1 if either pump hit an error.
         return failed;
