@@ -51,17 +51,16 @@ public static class AreaLookup {
         foreach (XElement sheet in workbook.Descendants(S + "sheet")) {
           string name = (string)sheet.Attribute("name") ?? "Лист";
           string relId = (string)sheet.Attribute(R + "id");
-          string target2;
-          if (relId == null || !workbookRels.TryGetValue(relId, out target2)) continue;
-          XDocument doc = ReadXml(zip, target2, true);
+          string sheetPath;
+          if (relId == null || !workbookRels.TryGetValue(relId, out sheetPath)) continue;
+          XDocument doc = ReadXml(zip, sheetPath, true);
           if (doc.Root == null || doc.Root.Name != S + "worksheet") continue;
           Dictionary<string, Cell> sheetCells = new Dictionary<string, Cell>(StringComparer.OrdinalIgnoreCase);
           List<KeyValuePair<int, Dictionary<string, Cell>>> rows = new List<KeyValuePair<int, Dictionary<string, Cell>>>();
           int fallbackRow = 0;
           foreach (XElement rowElement in doc.Descendants(S + "row")) {
             int rowNumber;
-            // A row without a usable r number follows the previous row, so the first one becomes
-            // 1.
+            // A row without a usable r number follows the previous row, so the first one becomes 1.
             if (!int.TryParse((string)rowElement.Attribute("r"), NumberStyles.None, CultureInfo.InvariantCulture, out rowNumber)) rowNumber = fallbackRow + 1;
             fallbackRow = rowNumber;
             Dictionary<string, Cell> row = new Dictionary<string, Cell>(StringComparer.OrdinalIgnoreCase);
@@ -88,7 +87,7 @@ public static class AreaLookup {
           }
           // Cell links are attached after all rows are read, because a hyperlink's ref can span a
           // range of cells.
-          AddHyperlinks(zip, target2, doc, sheetCells);
+          AddHyperlinks(zip, sheetPath, doc, sheetCells);
           Columns columns = null;
           foreach (KeyValuePair<int, Dictionary<string, Cell>> entry in rows) {
             Columns found = IdentifyColumns(entry.Value, name, entry.Key);
@@ -207,14 +206,14 @@ public static class AreaLookup {
   }
 
   private static bool InRange(string value, string first, string last) {
-    Match a = Regex.Match(value, @"^([A-Z]+)([0-9]+)$", RegexOptions.IgnoreCase);
-    Match f = Regex.Match(first, @"^([A-Z]+)([0-9]+)$", RegexOptions.IgnoreCase);
-    Match l = Regex.Match(last, @"^([A-Z]+)([0-9]+)$", RegexOptions.IgnoreCase);
+    Match valueMatch = Regex.Match(value, @"^([A-Z]+)([0-9]+)$", RegexOptions.IgnoreCase);
+    Match firstMatch = Regex.Match(first, @"^([A-Z]+)([0-9]+)$", RegexOptions.IgnoreCase);
+    Match lastMatch = Regex.Match(last, @"^([A-Z]+)([0-9]+)$", RegexOptions.IgnoreCase);
     int row, firstRow, lastRow;
     // Anything that is not a plain A1-style reference is treated as out of range.
-    if (!a.Success || !f.Success || !l.Success || !int.TryParse(a.Groups[2].Value, out row) || !int.TryParse(f.Groups[2].Value, out firstRow) || !int.TryParse(l.Groups[2].Value, out lastRow)) return false;
-    int column = ColumnNumber(a.Groups[1].Value);
-    return row >= firstRow && row <= lastRow && column >= ColumnNumber(f.Groups[1].Value) && column <= ColumnNumber(l.Groups[1].Value);
+    if (!valueMatch.Success || !firstMatch.Success || !lastMatch.Success || !int.TryParse(valueMatch.Groups[2].Value, out row) || !int.TryParse(firstMatch.Groups[2].Value, out firstRow) || !int.TryParse(lastMatch.Groups[2].Value, out lastRow)) return false;
+    int column = ColumnNumber(valueMatch.Groups[1].Value);
+    return row >= firstRow && row <= lastRow && column >= ColumnNumber(firstMatch.Groups[1].Value) && column <= ColumnNumber(lastMatch.Groups[1].Value);
   }
 
   private static string Header(string value) {
@@ -230,13 +229,13 @@ public static class AreaLookup {
     if (idColumns.Count > 1) throw new InvalidOperationException("Несколько колонок «ID ОКС»: " + Location(sheet, rowNumber) + ". Оставь одну колонку для поиска.");
     Columns columns = new Columns { Id = idColumns[0] };
     foreach (KeyValuePair<string, Cell> entry in row) {
-      string h = Header(entry.Value.Value);
+      string header = Header(entry.Value.Value);
       // A column headed only "№" or "номер" is used for an area number only with an "ОД" prefix,
       // so a plain running number is not read as an area.
-      if (IsOneOf(h, "№", "номер", "од", "№од", "номерод", "областьданных", "номеробластиданных", "idод")) { columns.Areas.Add(entry.Key); if (h == "№" || h == "номер") columns.GenericNumber.Add(entry.Key); }
-      if (IsOneOf(h, "url", "urlод", "urlобласти", "urlобластиданных", "ссылка", "ссылкаод", "ссылканаод", "ссылкаобластиданных", "ссылканаобластьданных", "адресод", "адресобластиданных")) columns.Links.Add(entry.Key);
+      if (IsOneOf(header, "№", "номер", "од", "№од", "номерод", "областьданных", "номеробластиданных", "idод")) { columns.Areas.Add(entry.Key); if (header == "№" || header == "номер") columns.GenericNumber.Add(entry.Key); }
+      if (IsOneOf(header, "url", "urlод", "urlобласти", "urlобластиданных", "ссылка", "ссылкаод", "ссылканаод", "ссылкаобластиданных", "ссылканаобластьданных", "адресод", "адресобластиданных")) columns.Links.Add(entry.Key);
       // The first matching title column wins.
-      if (columns.Title == null && IsOneOf(h, "проект", "объект", "название", "названиепроекта", "наименование", "наименованиепроекта", "названиеокс")) columns.Title = entry.Key;
+      if (columns.Title == null && IsOneOf(header, "проект", "объект", "название", "названиепроекта", "наименование", "наименованиепроекта", "названиеокс")) columns.Title = entry.Key;
     }
     return columns;
   }
