@@ -23,8 +23,8 @@ sealed class TrayContext : ApplicationContext {
   readonly Form dispatcher = new Form();
   readonly object gate = new object();
   readonly string dataDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "EldadexIntegrationHelper");
-  string logPath { get { return Path.Combine(dataDir, "journal.jsonl"); } }
-  string settingsPath { get { return Path.Combine(dataDir, "settings.json"); } }
+  string LogPath { get { return Path.Combine(dataDir, "journal.jsonl"); } }
+  string SettingsPath { get { return Path.Combine(dataDir, "settings.json"); } }
   readonly ToolStripMenuItem connection = new ToolStripMenuItem("Chrome: не подключён");
   readonly ToolStripMenuItem start = new ToolStripMenuItem("Старт — открытая область");
   readonly ToolStripMenuItem stopAll = new ToolStripMenuItem("Стоп все области");
@@ -97,7 +97,7 @@ sealed class TrayContext : ApplicationContext {
     settings["pauseSeconds"] = 3;
     settings["groupCount"] = 0;
     settings["workbookPath"] = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "Norneren Плюс", "общий список ОКС_ОД.xlsx");
-    try { if (File.Exists(settingsPath)) foreach (KeyValuePair<string, object> saved in Json().Deserialize<Dictionary<string, object>>(File.ReadAllText(settingsPath))) settings[saved.Key] = saved.Value; } catch { }
+    try { if (File.Exists(SettingsPath)) foreach (KeyValuePair<string, object> saved in Json().Deserialize<Dictionary<string, object>>(File.ReadAllText(SettingsPath))) settings[saved.Key] = saved.Value; } catch { }
 
     ContextMenuStrip menu = new ContextMenuStrip();
     connection.Enabled = false;
@@ -559,11 +559,11 @@ sealed class TrayContext : ApplicationContext {
   /// </summary>
   void WriteLog(string level, string message, string taskId, Dictionary<string, object> context) {
     try {
-      if (File.Exists(logPath) && new FileInfo(logPath).Length > 5242880) { string old = logPath + ".old"; if (File.Exists(old)) File.Delete(old); File.Move(logPath, old); }
+      if (File.Exists(LogPath) && new FileInfo(LogPath).Length > 5242880) { string old = LogPath + ".old"; if (File.Exists(old)) File.Delete(old); File.Move(LogPath, old); }
       var entry = new Dictionary<string, object> { { "at", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") }, { "level", level }, { "message", message }, { "taskId", taskId } };
       // Only these context keys are copied, so whole task dictionaries never go into the journal.
       if (context != null) foreach (string key in new string[] { "url", "oksId", "title", "group", "run", "totalRuns", "tabId" }) { object item; if (context.TryGetValue(key, out item)) entry[key] = item; }
-      File.AppendAllText(logPath, Json().Serialize(entry) + Environment.NewLine, new UTF8Encoding(false));
+      File.AppendAllText(LogPath, Json().Serialize(entry) + Environment.NewLine, new UTF8Encoding(false));
     } catch { }
   }
 
@@ -586,8 +586,8 @@ sealed class TrayContext : ApplicationContext {
     Form viewer = new Form { Text = "Syncer — журнал", Width = 1050, Height = 480, StartPosition = FormStartPosition.CenterScreen };
     TextBox text = new TextBox { Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Both, Dock = DockStyle.Fill, Font = new Font("Consolas", 10), WordWrap = false };
     try {
-      if (File.Exists(logPath)) {
-        string[] lines = File.ReadAllLines(logPath);
+      if (File.Exists(LogPath)) {
+        string[] lines = File.ReadAllLines(LogPath);
         StringBuilder builder = new StringBuilder();
         // Shows at most the last 500 lines. Lines that are not valid JSON are skipped.
         for (int index = Math.Max(0, lines.Length - 500); index < lines.Length; index++) {
@@ -632,7 +632,7 @@ sealed class TrayContext : ApplicationContext {
     save.Click += delegate {
       // Saves the whole settings dictionary, unknown keys included. A write failure keeps the
       // dialog open, although the in-memory values have already changed.
-      try { foreach (KeyValuePair<string, NumericUpDown> field in fields) settings[field.Key] = (int)field.Value.Value; settings["workbookPath"] = workbook.Text.Trim(); settings["groupCount"] = 0; File.WriteAllText(settingsPath, Json().Serialize(settings), new UTF8Encoding(false)); RefreshControls(); form.Close(); }
+      try { foreach (KeyValuePair<string, NumericUpDown> field in fields) settings[field.Key] = (int)field.Value.Value; settings["workbookPath"] = workbook.Text.Trim(); settings["groupCount"] = 0; File.WriteAllText(SettingsPath, Json().Serialize(settings), new UTF8Encoding(false)); RefreshControls(); form.Close(); }
       catch (Exception error) { MessageBox.Show(form, "Не удалось сохранить настройки: " + error.Message, "Настройки", MessageBoxButtons.OK, MessageBoxIcon.Warning); }
     };
     form.AcceptButton = save; form.ShowDialog(); form.Dispose();
